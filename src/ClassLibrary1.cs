@@ -143,7 +143,7 @@ namespace ClassLibrary1
                 string finalDelimiter2 = "_SEPARATOR_SH3DITEM_";
                 string returnString = "";
 
-                StoreProductResult appProduct = null;
+                StoreProductResult appProduct = await getAppStoreProduct(globalStoreContext, callback);
                 if (appProduct == null || appProduct.Product == null)
                 {
                     callback("C# app product == null or linked == null", false);
@@ -202,7 +202,7 @@ namespace ClassLibrary1
                         }
                     }
 
-                    returnString += "{\"license_active\":\"" + isAnyAddOnActive + "\", \"license_is_trial\":\"" + license.IsTrial + "\", \"license_product_ids\": [" + concatAddOns + "], \"license_exp_date\":\"" + license.ExpirationDate + ((acquistionDate != "")?", \"license_acq_date\":\"" + acquistionDate+ "\"": "")+"\"}" + finalDelimiter;
+                    returnString += "{\"license_active\":\"" + isAnyAddOnActive + "\", \"license_is_trial\":\"" + license.IsTrial + "\", \"license_product_ids\": [" + concatAddOns + "], \"license_exp_date\":\"" + license.ExpirationDate + "\"" + ((acquistionDate != "")?", \"license_acq_date\":\"" + acquistionDate+ "\"": "")+"}" + finalDelimiter;
                 }
                 else
                 {
@@ -558,7 +558,7 @@ namespace ClassLibrary1
 
                 // No token is passed to ContinueWith here, so this continuation always runs, and
                 // staleness is decided only by the check inside it.
-                licenseTask.ContinueWith(task =>
+                licenseTask.ContinueWith(async task =>
                 {
 
                     if (token.IsCancellationRequested) return;
@@ -601,7 +601,7 @@ namespace ClassLibrary1
                         }
 
                         //build license product info
-                        StoreProductResult appProduct = null;
+                        StoreProductResult appProduct = await getAppStoreProduct(globalStoreContext, callback);
                         string acquistionDate = "";
                         string target = "AcquiredDate";
                         if (appProduct != null)
