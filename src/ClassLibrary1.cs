@@ -281,6 +281,7 @@ namespace ClassLibrary1
                 {
                     licenseCTS.Cancel();
                     licenseCTS.Dispose();
+                    licenseCTS = null;
                 }
 
 
