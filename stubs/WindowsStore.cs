@@ -86,12 +86,10 @@ namespace Windows.Services.Store
         /// <summary>Test hook: back to the unpaid Store.</summary>
         public static void ResetForTest() { lock (owned) owned.Clear(); PaymentSucceedsForTest = false; }
 
-        /// <summary>The window that would own the Store's dialogs.</summary>
-        public nint OwnerWindow { get; private set; }
-
         public static StoreContext GetDefault() => new StoreContext();
 
-        public void Initialize(nint hwnd) => OwnerWindow = hwnd;
+        // The stand-in shows no dialog, so it needs no owner window.
+        public void Initialize(nint hwnd) { }
 
         internal static JsonElement AppEntry() => catalogue.First(entry => Kind(entry) == "Application");
 
