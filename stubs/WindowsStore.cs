@@ -106,9 +106,10 @@ namespace Windows.Services.Store
         public Task<StoreAppLicense> GetAppLicenseAsync()
         {
             var addOns = catalogue.Where(entry => Kind(entry) != "Application").ToDictionary(Id, entry => new StoreLicense { SkuStoreId = Id(entry), IsActive = Owns(Id(entry)) });
-            bool trial = !Owns(Id(AppEntry()));
+            var app = AppEntry();
+            bool trial = !Owns(Id(app));
             // A trial runs 30 days from the app's acquisition; a bought app does not expire.
-            var expires = trial ? DateTimeOffset.Parse(AppEntry().GetProperty("AcquiredDate").GetString()).AddDays(30) : DateTimeOffset.MaxValue;
+            var expires = trial ? DateTimeOffset.Parse(app.GetProperty("AcquiredDate").GetString()).AddDays(30) : DateTimeOffset.MaxValue;
             string json = JsonSerializer.Serialize(new { IsTrial = trial, ExpirationDate = expires, ActiveAddOns = addOns.Values.Where(l => l.IsActive).Select(l => l.SkuStoreId) });
             return Task.FromResult(new StoreAppLicense { AddOnLicenses = addOns, IsTrial = trial, ExpirationDate = expires, ExtendedJsonData = json });
         }
