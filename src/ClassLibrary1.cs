@@ -139,8 +139,8 @@ namespace ClassLibrary1
                 callback("C# storecontext init done...", false);
                 // Sections of the returned text are joined with these markers, and the host splits
                 // on them. Changing either marker breaks the parsing on the host side.
-                string finalDelimiter = "_SEPARATOR_SH3D_";
-                string finalDelimiter2 = "_SEPARATOR_SH3DITEM_";
+                string sectionDelimiter = "_SEPARATOR_SH3D_";
+                string itemDelimiter = "_SEPARATOR_SH3DITEM_";
                 string returnString = "";
 
                 StoreProductResult appProduct = await getAppStoreProduct(globalStoreContext, callback);
@@ -178,7 +178,7 @@ namespace ClassLibrary1
                     }
 
                     //build license product info
-                    string acquistionDate = "";
+                    string acquisitionDate = "";
                     string target = "AcquiredDate";
                     if (appProduct != null)    
                     { 
@@ -189,25 +189,25 @@ namespace ClassLibrary1
                                 callback("C# app product != null " + appProduct.Product.ExtendedJsonData, false);
                                 if (appProduct.Product.ExtendedJsonData.Contains(target))
                                 {
-                                    callback("C# app product found acquistion date " + acquistionDate, false);
+                                    callback("C# app product found acquistion date " + acquisitionDate, false);
                                     // Takes the AcquiredDate value whether it is quoted or bare.
                                     // For example, "AcquiredDate": "x" captures x, and
                                     // "AcquiredDate": 5 captures 5.
                                     string pattern = "\"" + System.Text.RegularExpressions.Regex.Escape(target) + "\"\\s*:\\s*(\"(?<value>.*?)\"|(?<value>[^,}\\s]+))";
                                     var match = System.Text.RegularExpressions.Regex.Match(appProduct.Product.ExtendedJsonData, pattern);
                                     if (match.Success)
-                                        acquistionDate = match.Groups["value"].Value;
+                                        acquisitionDate = match.Groups["value"].Value;
                                 }
                             }
                         }
                     }
 
-                    returnString += "{\"license_active\":\"" + isAnyAddOnActive + "\", \"license_is_trial\":\"" + license.IsTrial + "\", \"license_product_ids\": [" + concatAddOns + "], \"license_exp_date\":\"" + license.ExpirationDate + "\"" + ((acquistionDate != "")?", \"license_acq_date\":\"" + acquistionDate+ "\"": "")+"}" + finalDelimiter;
+                    returnString += "{\"license_active\":\"" + isAnyAddOnActive + "\", \"license_is_trial\":\"" + license.IsTrial + "\", \"license_product_ids\": [" + concatAddOns + "], \"license_exp_date\":\"" + license.ExpirationDate + "\"" + ((acquisitionDate != "")?", \"license_acq_date\":\"" + acquisitionDate+ "\"": "")+"}" + sectionDelimiter;
                 }
                 else
                 {
                     callback("C# not found app license! ", false);
-                    returnString += license.ExtendedJsonData + finalDelimiter;
+                    returnString += license.ExtendedJsonData + sectionDelimiter;
                 }
 
                 callback("C# fetching store products ", false);
@@ -230,14 +230,14 @@ namespace ClassLibrary1
                     callback("C# available product json -> " + item.ExtendedJsonData, false);
                     // Each product's raw JSON is followed by the item marker, so a result with no
                     // products contains no item sections.
-                    returnString += item.ExtendedJsonData + finalDelimiter2;
+                    returnString += item.ExtendedJsonData + itemDelimiter;
                 }
 
                 //fallback seguro para o JS (quando não houver nenhum produto por algum motivo), o JS estava a crashar
-                returnString += finalDelimiter;
+                returnString += sectionDelimiter;
                 // This empty object and the extra section marker are always appended, so the host
                 // always gets at least one section to parse even when no product came back.
-                returnString += "{}" + finalDelimiter; //fallback seguro para o JS (quando não houver nenhum produto por algum motivo), o JS estava a crashar
+                returnString += "{}" + sectionDelimiter; //fallback seguro para o JS (quando não houver nenhum produto por algum motivo), o JS estava a crashar
 
 
                 oldProductsResult = returnString;
@@ -324,55 +324,55 @@ namespace ClassLibrary1
                     }
 
 
-                    var status = task.Result;
+                    var purchaseResult = task.Result;
 
                     // The token is checked again after reading Result, in case a newer call
                     // started while this one was being handled.
                     if (token.IsCancellationRequested) return;
 
-                    if (status == null)
+                    if (purchaseResult == null)
                     {
                         oldPurchaseResult = "{ \"status\" : \"error\" , \"error\":\"dialog_canceled\" , \"HAS_DATA\" : true}";
                         callback(oldPurchaseResult, true);
                         return;
                     }
 
-                    callback("C# requestPurchase completed: " + status + " status: " + status.Status.ToString(), false);
+                    callback("C# requestPurchase completed: " + purchaseResult + " status: " + purchaseResult.Status.ToString(), false);
 
                     // Each known status maps to one fixed JSON shape. Any other status falls
                     // through to the ExtendedError check and then to generic_error, so the
                     // callback with hasData true always fires exactly once on this path.
-                    if (status.Status == StorePurchaseStatus.Succeeded)
+                    if (purchaseResult.Status == StorePurchaseStatus.Succeeded)
                     {
 
                         oldPurchaseResult = "{ \"status\" : \"success\" , \"HAS_DATA\" : true}";
                         callback(oldPurchaseResult, true);
                         return;
                     }
-                    if (status.Status == StorePurchaseStatus.AlreadyPurchased)
+                    if (purchaseResult.Status == StorePurchaseStatus.AlreadyPurchased)
                     {
 
                         oldPurchaseResult = "{ \"status\" : \"alreadypurchased\" , \"HAS_DATA\" : true}";
                         callback(oldPurchaseResult, true);
                         return;
                     }
-                    if (status.Status == StorePurchaseStatus.NotPurchased)
+                    if (purchaseResult.Status == StorePurchaseStatus.NotPurchased)
                     {
-                        oldPurchaseResult = "{ \"status\" : \"error\", \"error\" : \"not_purchased\" ,\"error_extended\":\"" + status.ExtendedError?.ToString() + "\" , \"HAS_DATA\" : true}";
+                        oldPurchaseResult = "{ \"status\" : \"error\", \"error\" : \"not_purchased\" ,\"error_extended\":\"" + purchaseResult.ExtendedError?.ToString() + "\" , \"HAS_DATA\" : true}";
                         callback(oldPurchaseResult, true);
                         return;
                     }
-                    if (status.Status == StorePurchaseStatus.NetworkError)
+                    if (purchaseResult.Status == StorePurchaseStatus.NetworkError)
                     {
 
-                        oldPurchaseResult = "{ \"status\" : \"error\", \"error\" : \"network_error\" , \"error_extended\":\"" + status.ExtendedError?.ToString() + "\" , \"HAS_DATA\" : true}";
+                        oldPurchaseResult = "{ \"status\" : \"error\", \"error\" : \"network_error\" , \"error_extended\":\"" + purchaseResult.ExtendedError?.ToString() + "\" , \"HAS_DATA\" : true}";
                         callback(oldPurchaseResult, true);
                         return;
                     }
-                    if (status.ExtendedError != null)
+                    if (purchaseResult.ExtendedError != null)
                     {
 
-                        oldPurchaseResult = "{ \"status\": \"error\", \"error\":\"" + status.ExtendedError?.ToString() + "\" , \"HAS_DATA\" : true }";
+                        oldPurchaseResult = "{ \"status\": \"error\", \"error\":\"" + purchaseResult.ExtendedError?.ToString() + "\" , \"HAS_DATA\" : true }";
                         callback(oldPurchaseResult, true);
                         return;
                     }
@@ -445,11 +445,11 @@ namespace ClassLibrary1
                         return;
                     }
 
-                    var status = task.Result;
+                    var purchaseId = task.Result;
 
                     // The returned ID is inserted into the JSON as it is, without escaping.
-                    oldPurchaseIdResult = "{ \"status\" : \"success\" , \"purchase_id\":\"" + status + "\", \"HAS_DATA\" : true}";
-                    callback("{ \"status\" : \"success\" , \"purchase_id\":\"" + status + "\"}", true);
+                    oldPurchaseIdResult = "{ \"status\" : \"success\" , \"purchase_id\":\"" + purchaseId + "\", \"HAS_DATA\" : true}";
+                    callback("{ \"status\" : \"success\" , \"purchase_id\":\"" + purchaseId + "\"}", true);
                     return;
 
                 }, token);
@@ -510,10 +510,10 @@ namespace ClassLibrary1
                         return;
                     }
 
-                    var status = task.Result;
+                    var collectionId = task.Result;
 
-                    oldCollectionIdResult = "{ \"status\" : \"success\" , \"collection_id\":\"" + status + "\", \"HAS_DATA\" : true}";
-                    callback("{ \"status\" : \"success\" , \"collection_id\":\"" + status + "\"}", true);
+                    oldCollectionIdResult = "{ \"status\" : \"success\" , \"collection_id\":\"" + collectionId + "\", \"HAS_DATA\" : true}";
+                    callback("{ \"status\" : \"success\" , \"collection_id\":\"" + collectionId + "\"}", true);
                     return;
 
                 }, token);
@@ -575,16 +575,16 @@ namespace ClassLibrary1
                         callback("{ \"status\" : \"error\" , \"error\":\"canceled\"}", true);
                         return;
                     }
-                    var status = task.Result;
+                    var license = task.Result;
 
-                    callback("C# app license for store -> " + status.AddOnLicenses.Count, false);
+                    callback("C# app license for store -> " + license.AddOnLicenses.Count, false);
 
-                    if (status != null)
+                    if (license != null)
                     {
                         //store license active add-ons
                         bool isAnyAddOnActive = false;
                         var activeAddOnsList = new List<string>();
-                        foreach (var item in status.AddOnLicenses.Values)
+                        foreach (var item in license.AddOnLicenses.Values)
                         {
                             callback("C# app ADD-ON -> " + item.IsActive + " storeId: " + item.SkuStoreId, false);
                             if (item.IsActive)
@@ -603,7 +603,7 @@ namespace ClassLibrary1
 
                         //build license product info
                         StoreProductResult appProduct = await getAppStoreProduct(globalStoreContext, callback);
-                        string acquistionDate = "";
+                        string acquisitionDate = "";
                         string target = "AcquiredDate";
                         if (appProduct != null)
                         {
@@ -614,11 +614,11 @@ namespace ClassLibrary1
                                     callback("C# app product != null " + appProduct.Product.ExtendedJsonData, false);
                                     if (appProduct.Product.ExtendedJsonData.Contains(target))
                                     {
-                                        callback("C# app product found acquistion date " + acquistionDate, false);
+                                        callback("C# app product found acquistion date " + acquisitionDate, false);
                                         string pattern = "\"" + System.Text.RegularExpressions.Regex.Escape(target) + "\"\\s*:\\s*(\"(?<value>.*?)\"|(?<value>[^,}\\s]+))";
                                         var match = System.Text.RegularExpressions.Regex.Match(appProduct.Product.ExtendedJsonData, pattern);
                                         if (match.Success)
-                                            acquistionDate = match.Groups["value"].Value;
+                                            acquisitionDate = match.Groups["value"].Value;
                                     }
                                 }
                             }
@@ -626,7 +626,7 @@ namespace ClassLibrary1
                         callback("C# app license != null ", false);
                         // Same fields as the license part of getStoreProducts, plus HAS_DATA so
                         // pollers can tell a final result from an empty cache.
-                        string returnObj = "{\"license_active\":\"" + isAnyAddOnActive + "\", \"license_is_trial\":\"" + status.IsTrial + "\", \"license_exp_date\":\"" + status.ExpirationDate + "\", \"license_product_ids\": [" + concatAddOns + "]"+(acquistionDate != "" ? ", \"license_acq_date\":\"" + acquistionDate + "\"": "") + ", \"HAS_DATA\" : true}";
+                        string returnObj = "{\"license_active\":\"" + isAnyAddOnActive + "\", \"license_is_trial\":\"" + license.IsTrial + "\", \"license_exp_date\":\"" + license.ExpirationDate + "\", \"license_product_ids\": [" + concatAddOns + "]"+(acquisitionDate != "" ? ", \"license_acq_date\":\"" + acquisitionDate + "\"": "") + ", \"HAS_DATA\" : true}";
                         oldLicenseResult = returnObj;
                         callback(returnObj, true);
                     }
