@@ -174,7 +174,7 @@ namespace ClassLibrary1
                     {
                         // Wraps each id in quotes to form a JSON array body. For example, ids A
                         // and B become "A","B", and an empty list leaves the array empty.
-                        concatAddOns = "\"" + string.Join("\",\"", activeAddOnsList.ToArray()) + "\"";
+                        concatAddOns = "\"" + string.Join("\",\"", activeAddOnsList) + "\"";
                     }
 
                     //build license product info
@@ -337,7 +337,7 @@ namespace ClassLibrary1
                         return;
                     }
 
-                    callback("C# requestPurchase completed: " + purchaseResult + " status: " + purchaseResult.Status.ToString(), false);
+                    callback("C# requestPurchase completed: " + purchaseResult + " status: " + purchaseResult.Status, false);
 
                     // Each known status maps to one fixed JSON shape. Any other status falls
                     // through to the ExtendedError check and then to generic_error, so the
@@ -425,7 +425,7 @@ namespace ClassLibrary1
                 ((IInitializeWithWindow)(object)globalStoreContext).Initialize(System.Diagnostics.Process.GetCurrentProcess().MainWindowHandle);
                 purchaseIdTask = globalStoreContext.GetCustomerPurchaseIdAsync(accessToken, "STORE_PRODUCT_ID").AsTask();
 
-                purchaseIdTask.ContinueWith(async task =>
+                purchaseIdTask.ContinueWith(task =>
                 {
 
                     if (token.IsCancellationRequested) return;
@@ -493,7 +493,7 @@ namespace ClassLibrary1
                 ((IInitializeWithWindow)(object)globalStoreContext).Initialize(System.Diagnostics.Process.GetCurrentProcess().MainWindowHandle);
                 collectionIdTask = globalStoreContext.GetCustomerCollectionsIdAsync(accessToken, "STORE_PRODUCT_ID").AsTask();
 
-                collectionIdTask.ContinueWith(async task =>
+                collectionIdTask.ContinueWith(task =>
                 {
 
                     if (token.IsCancellationRequested) return;
@@ -598,7 +598,7 @@ namespace ClassLibrary1
                         string concatAddOns = "";
                         if (activeAddOnsList.Count > 0)
                         {
-                            concatAddOns = "\"" + string.Join("\",\"", activeAddOnsList.ToArray()) + "\"";
+                            concatAddOns = "\"" + string.Join("\",\"", activeAddOnsList) + "\"";
                         }
 
                         //build license product info
@@ -637,7 +637,7 @@ namespace ClassLibrary1
 
 
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 // The exception message is not forwarded here. Both the cache and the callback get
                 // generic_error.
