@@ -5,7 +5,6 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 
-using Windows.ApplicationModel.Store;
 using Windows.Services.Store;
 
 

@@ -10,11 +10,6 @@ using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
 
-namespace Windows.ApplicationModel.Store
-{
-    // Declared only, so that the library's using directive resolves; nothing in it is called.
-}
-
 namespace Windows.ApplicationModel
 {
     public class Package
